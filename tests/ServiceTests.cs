@@ -1,11 +1,15 @@
 namespace BackEnd.Tests
 {
     using System;
+    using System.Collections.Generic;
+    using System.IO;
     using System.Linq;
     using System.Net;
     using System.Net.Sockets;
     using System.Text.Json;
     using System.Text.Json.Nodes;
+    using System.Threading;
+    using System.Threading.Tasks;
     using Bloomberg.Services.FxToolkitServices.Common;
     using Bloomberg.Services.FxToolkitServices.Enumerations;
     using Bloomberg.Services.FxToolkitServices.FwdApiService;
@@ -151,6 +155,73 @@ namespace BackEnd.Tests
             var e = Assert.Throws<ApiServiceException>(() => new FwdService(config).GetMarketInfo("AAA"));
 
             Assert.Equal(ApiServiceExceptionReasonEnum.OpenServiceFailed, e.ApiServiceExceptionReason);
+        }
+
+        [Fact]
+        public void EndWaitsForAReplySlowerThanTwoSeconds()
+        {
+            const string Reply = "{\"type\":\"RESPONSE\",\"messages\":[{\"spotContributors\":[{\"swiftCode\":\"S\",\"contributorName\":\"N\",\"category\":\"C\"}],\"forwardMarkets\":[],"
+                               + "\"overrideSchema\":[{\"name\":\"p\",\"description\":\"d\",\"mode\":\"m\",\"value\":{\"type\":\"INT\",\"valueInfo\":{}}}]}]}";
+            var fwdService = new FwdService(Peer(2500, out _, "{\"opened\":true}", Reply));
+            var paramsService = new FxFunctionParamsService(Peer(2500, out _, "{\"opened\":true}", Reply));
+            var state = new object();
+
+            IAsyncResult fwdCall = fwdService.BeginGetMarketInfo("AAA", null, state);
+            IAsyncResult paramsCall = paramsService.BeginGetFxFunctionParameters(BFxFunctionEnum.BFXSWAP);
+
+            Assert.Equal("S", fwdService.EndGetMarketInfo(fwdCall, out object callerState).SpotContributors.Single().SwiftCode);
+            Assert.Same(state, callerState);
+            Assert.Equal("p", paramsService.EndGetFxFunctionParameters(paramsCall).Single().Name);
+        }
+
+        [Fact]
+        public void FailuresAfterStartStopTheSession()
+        {
+            const string Unparsable = "{\"type\":\"RESPONSE\",\"messages\":[{\"other\":1}]}";
+            ApiServiceConfig fwdConfig = Peer(0, out Task<bool> fwdClosed, "{\"opened\":false}");
+            ApiServiceConfig paramsConfig = Peer(0, out Task<bool> paramsClosed, "{\"opened\":false}");
+            ApiServiceConfig fwdParseConfig = Peer(0, out Task<bool> fwdParseClosed, "{\"opened\":true}", Unparsable);
+            ApiServiceConfig paramsParseConfig = Peer(0, out Task<bool> paramsParseClosed, "{\"opened\":true}", Unparsable);
+
+            Assert.Throws<ApiServiceException>(() => new FwdService(fwdConfig).GetMarketInfo("AAA"));
+            Assert.Throws<ApiServiceException>(() => new FxFunctionParamsService(paramsConfig).GetFxFunctionParameters(BFxFunctionEnum.BFXSWAP));
+            Assert.Throws<KeyNotFoundException>(() => new FwdService(fwdParseConfig).GetMarketInfo("AAA"));
+            Assert.Throws<KeyNotFoundException>(() => new FxFunctionParamsService(paramsParseConfig).GetFxFunctionParameters(BFxFunctionEnum.BFXSWAP));
+
+            Assert.All(new[] { fwdClosed, paramsClosed, fwdParseClosed, paramsParseClosed }, closed => Assert.True(closed.Result));
+        }
+
+        /// <summary>
+        /// Accepts one connection and answers each line the client sends with the next reply, after a delay.
+        /// </summary>
+        /// <param name="closed">Becomes true when the client then closes the connection within two seconds.</param>
+        private static ApiServiceConfig Peer(int delayMs, out Task<bool> closed, params string[] replies)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            closed = Task.Run(async () =>
+            {
+                using TcpClient client = await listener.AcceptTcpClientAsync();
+                listener.Stop();
+                var reader = new StreamReader(client.GetStream());
+                var writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
+                foreach (string reply in replies)
+                {
+                    await reader.ReadLineAsync();
+                    await Task.Delay(delayMs);
+                    await writer.WriteLineAsync(reply);
+                }
+
+                try
+                {
+                    return await reader.ReadLineAsync(new CancellationTokenSource(2000).Token) == null;
+                }
+                catch (OperationCanceledException)
+                {
+                    return false;
+                }
+            });
+            return new ApiServiceConfig { Port = ((IPEndPoint)listener.LocalEndpoint).Port };
         }
 
         [Fact]

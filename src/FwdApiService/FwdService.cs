@@ -3,6 +3,7 @@ namespace Bloomberg.Services.FxToolkitServices.FwdApiService
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using System.Threading;
     using System.Threading.Tasks;
     using Bloomberg.Services.FxToolkitServices.Common;
     using Bloomberg.Services.FxToolkitServices.Enumerations;
@@ -62,9 +63,9 @@ namespace Bloomberg.Services.FxToolkitServices.FwdApiService
                 // The cast throws InvalidCastException for any IAsyncResult not produced by
                 // BeginGetMarketInfo.
                 var task = (Task<MarketInfoResponse>)iar;
-                // Waits at most 2000 ms. On timeout, callerState is null and an empty
-                // MarketInfoResponse is returned while the task keeps running in the background.
-                if (task.Wait(2000))
+                // Waits until GetMarketInfo has finished, so its result and callerState are
+                // always handed back.
+                if (task.Wait(Timeout.Infinite))
                 {
                     callerState = task.AsyncState;
                     return task.Result;
@@ -116,39 +117,44 @@ namespace Bloomberg.Services.FxToolkitServices.FwdApiService
             // A fresh session per call; nothing is pooled or reused between calls.
             Session blpapiSession = new Session(blpapiSessionOpts);
 
-            if (!blpapiSession.Start())
+            try
             {
-                throw new ApiServiceException(ApiServiceExceptionReasonEnum.StartSessionFailed, "Failed to start session.");
+                if (!blpapiSession.Start())
+                {
+                    throw new ApiServiceException(ApiServiceExceptionReasonEnum.StartSessionFailed, "Failed to start session.");
+                }
+
+                if (!blpapiSession.OpenService(this.ServiceName))
+                {
+                    throw new ApiServiceException(ApiServiceExceptionReasonEnum.OpenServiceFailed, $"Failed to open service '{this.ServiceName ?? "NULL"}'.");
+                }
+
+                // The request and element names must match the service schema, or the API throws.
+                Request request = blpapiSession.GetService(this.ServiceName).CreateRequest("marketInfoRequest");
+
+                CorrelationID cid = new CorrelationID();
+
+                // iso1 is always set, even when null or empty; the service decides how to treat it.
+                request.GetElement("iso1").SetValue(iso1);
+                // iso2 is optional. Null, empty or whitespace leaves the element unset rather than
+                // sending a blank code.
+                if (!string.IsNullOrWhiteSpace(iso2))
+                {
+                    request.GetElement("iso2").SetValue(iso2);
+                }            
+
+                blpapiSession.SendRequest(request, cid);
+
+                // Blocks until the final RESPONSE or SessionTerminated.
+                MarketInfoResponse response = this.EventLoop(blpapiSession);
+
+                return response;
             }
-
-            if (!blpapiSession.OpenService(this.ServiceName))
+            finally
             {
-                throw new ApiServiceException(ApiServiceExceptionReasonEnum.OpenServiceFailed, $"Failed to open service '{this.ServiceName ?? "NULL"}'.");
+                // Stopped on every path, also when a step above throws, so no connection is left open.
+                blpapiSession.Stop();
             }
-
-            // The request and element names must match the service schema, or the API throws.
-            Request request = blpapiSession.GetService(this.ServiceName).CreateRequest("marketInfoRequest");
-
-            CorrelationID cid = new CorrelationID();
-
-            // iso1 is always set, even when null or empty; the service decides how to treat it.
-            request.GetElement("iso1").SetValue(iso1);
-            // iso2 is optional. Null, empty or whitespace leaves the element unset rather than
-            // sending a blank code.
-            if (!string.IsNullOrWhiteSpace(iso2))
-            {
-                request.GetElement("iso2").SetValue(iso2);
-            }            
-
-            blpapiSession.SendRequest(request, cid);
-
-            // Blocks until the final RESPONSE or SessionTerminated.
-            MarketInfoResponse response = this.EventLoop(blpapiSession);
-
-            // Stop is reached only when nothing above has thrown.
-            blpapiSession.Stop();
-
-            return response;
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ namespace Bloomberg.Services.FxToolkitServices.ParamsService
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using System.Threading;
     using System.Threading.Tasks;
     using Bloomberg.Services.FxToolkitServices.Common;
     using Bloomberg.Services.FxToolkitServices.Enumerations;
@@ -135,10 +136,9 @@ namespace Bloomberg.Services.FxToolkitServices.ParamsService
                 // The cast throws InvalidCastException if the result did not come from
                 // BeginGetFxFunctionParameters.
                 var task = (Task<IEnumerable<FxFunctionParameter>>)iar;
-                // Waits at most 2000 ms. If the task has not finished by then, an empty array is
-                // returned and the background task keeps running, so callers cannot tell a timeout
-                // from a function with no parameters.
-                return task.Wait(2000) ? task.Result : new FxFunctionParameter[0];
+                // Waits until GetFxFunctionParameters has finished, so its result is always
+                // handed back.
+                return task.Wait(Timeout.Infinite) ? task.Result : new FxFunctionParameter[0];
             }
             catch (AggregateException aggregateException)
             {
@@ -185,38 +185,43 @@ namespace Bloomberg.Services.FxToolkitServices.ParamsService
             };
             Session blpapiSession = new Session(blpapiSessionOpts);
 
-            // Start and OpenService are blocking calls that report failure by returning false.
-            // Those results are turned into ApiServiceException with a reason code the caller can
-            // test.
-            if (!blpapiSession.Start())
+            try
             {
-                throw new ApiServiceException(ApiServiceExceptionReasonEnum.StartSessionFailed, "Failed to start session.");
-            }
+                // Start and OpenService are blocking calls that report failure by returning false.
+                // Those results are turned into ApiServiceException with a reason code the caller can
+                // test.
+                if (!blpapiSession.Start())
+                {
+                    throw new ApiServiceException(ApiServiceExceptionReasonEnum.StartSessionFailed, "Failed to start session.");
+                }
 
-            if (!blpapiSession.OpenService(this.ServiceName))
-            {
-                throw new ApiServiceException(ApiServiceExceptionReasonEnum.OpenServiceFailed, $"Failed to open service '{this.ServiceName ?? "NULL"}'.");
-            }
+                if (!blpapiSession.OpenService(this.ServiceName))
+                {
+                    throw new ApiServiceException(ApiServiceExceptionReasonEnum.OpenServiceFailed, $"Failed to open service '{this.ServiceName ?? "NULL"}'.");
+                }
 
-            // The request name and the element names below must match the schema of the configured
-            // service; a mismatch makes the API throw.
-            Request request = blpapiSession.GetService(this.ServiceName).CreateRequest("schemaRequest");
+                // The request name and the element names below must match the schema of the configured
+                // service; a mismatch makes the API throw.
+                Request request = blpapiSession.GetService(this.ServiceName).CreateRequest("schemaRequest");
 
-            CorrelationID cid = new CorrelationID();
+                CorrelationID cid = new CorrelationID();
                         
-            // The enum member name is sent verbatim, so renaming a BFxFunctionEnum member changes
-            // the function name the service receives.
-            request.GetElement("functionName").SetValue(bFxFunction.ToString());
+                // The enum member name is sent verbatim, so renaming a BFxFunctionEnum member changes
+                // the function name the service receives.
+                request.GetElement("functionName").SetValue(bFxFunction.ToString());
 
-            blpapiSession.SendRequest(request, cid);
+                blpapiSession.SendRequest(request, cid);
 
-            // Blocks until the final RESPONSE arrives or the session reports SessionTerminated.
-            IEnumerable<FxFunctionParameter> fxFunctionParameters = this.EventLoop(blpapiSession);
+                // Blocks until the final RESPONSE arrives or the session reports SessionTerminated.
+                IEnumerable<FxFunctionParameter> fxFunctionParameters = this.EventLoop(blpapiSession);
 
-            // Stop is reached only when no exception has been thrown above.
-            blpapiSession.Stop();
-
-            return fxFunctionParameters;
+                return fxFunctionParameters;
+            }
+            finally
+            {
+                // Stopped on every path, also when a step above throws, so no connection is left open.
+                blpapiSession.Stop();
+            }
         }
 
         /// <summary>
