@@ -214,8 +214,8 @@ namespace Bloomberg.Services.FxToolkitServices.FwdApiService
         /// Retrieves market information from the response returned by api, populating the supplied <see cref="MarketInfoResponse"/> object.
         /// </summary>
         /// <param name="eventObj">The <see cref="Event"/> object received by the api.</param>
-        /// <param name="rv">The <see cref="MarketInfoResponse"/> object to populate.</param>
-        private void ProcessResponseEvent(Event eventObj, MarketInfoResponse rv) 
+        /// <param name="response">The <see cref="MarketInfoResponse"/> object to populate.</param>
+        private void ProcessResponseEvent(Event eventObj, MarketInfoResponse response) 
         {
             foreach(Message msg in eventObj)
             {
@@ -228,7 +228,7 @@ namespace Bloomberg.Services.FxToolkitServices.FwdApiService
 
                     // Appends rather than replaces, so contributors from every partial and final
                     // response accumulate. The setter snapshots the sequence into an array.
-                    rv.SpotContributors = rv.SpotContributors.Concat(spotContributors);
+                    response.SpotContributors = response.SpotContributors.Concat(spotContributors);
 
                     Element forward = msg.GetElement("forwardMarkets");
                     
@@ -257,7 +257,7 @@ namespace Bloomberg.Services.FxToolkitServices.FwdApiService
 
                     // Appended for the same reason as the spot contributors, so markets from all
                     // response messages are kept.
-                    rv.ForwardMarkets = rv.ForwardMarkets.Concat(fxMarkets);
+                    response.ForwardMarkets = response.ForwardMarkets.Concat(fxMarkets);
                 }
             }            
         }

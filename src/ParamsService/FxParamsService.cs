@@ -284,8 +284,8 @@ namespace Bloomberg.Services.FxToolkitServices.ParamsService
         /// Retrieves parameters from the response returned by api, populating the supplied list of <see cref="FxFunctionParameter"/> objects.
         /// </summary>
         /// <param name="eventObj">The <see cref="Event"/> object received by the api.</param>
-        /// <param name="FxFunctionParameters">The list of <see cref="FxFunctionParameter"/> objects to populate.</param>
-        private void ProcessResponseEvent(Event eventObj, List<FxFunctionParameter> FxFunctionParameters) 
+        /// <param name="fxFunctionParameters">The list of <see cref="FxFunctionParameter"/> objects to populate.</param>
+        private void ProcessResponseEvent(Event eventObj, List<FxFunctionParameter> fxFunctionParameters) 
         {
             foreach(Message msg in eventObj)
             {
@@ -295,9 +295,9 @@ namespace Bloomberg.Services.FxToolkitServices.ParamsService
                 {                    
                     Element overrideSchemaElement = msg.GetElement("overrideSchema");
 
-                    int numElemnts = overrideSchemaElement.NumValues;
+                    int numElements = overrideSchemaElement.NumValues;
 
-                    for(int i = 0; i < numElemnts; i++)
+                    for(int i = 0; i < numElements; i++)
                     {
                         List<FxFunctionParameterValue> values = null;
 
@@ -372,7 +372,7 @@ namespace Bloomberg.Services.FxToolkitServices.ParamsService
 
                         // A null description is stored as an empty string so ToString and
                         // ToFullString never see null there; a null name is kept as is.
-                        FxFunctionParameters.Add(new FxFunctionParameter
+                        fxFunctionParameters.Add(new FxFunctionParameter
                         {
                             Name = name,
                             ShortDescription = description ?? string.Empty,
