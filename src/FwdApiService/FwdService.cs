@@ -146,9 +146,7 @@ namespace Bloomberg.Services.FxToolkitServices.FwdApiService
                 blpapiSession.SendRequest(request, cid);
 
                 // Blocks until the final RESPONSE or SessionTerminated.
-                MarketInfoResponse response = this.EventLoop(blpapiSession);
-
-                return response;
+                return this.EventLoop(blpapiSession);
             }
             finally
             {
@@ -282,7 +280,7 @@ namespace Bloomberg.Services.FxToolkitServices.FwdApiService
                     Category = fwdContributor.GetElementAsString("category").Trim()
                 });
             }
-            return lcontributors.AsEnumerable();
+            return lcontributors;
         }
     }
 }

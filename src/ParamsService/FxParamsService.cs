@@ -213,9 +213,7 @@ namespace Bloomberg.Services.FxToolkitServices.ParamsService
                 blpapiSession.SendRequest(request, cid);
 
                 // Blocks until the final RESPONSE arrives or the session reports SessionTerminated.
-                IEnumerable<FxFunctionParameter> fxFunctionParameters = this.EventLoop(blpapiSession);
-
-                return fxFunctionParameters;
+                return this.EventLoop(blpapiSession);
             }
             finally
             {
@@ -272,7 +270,7 @@ namespace Bloomberg.Services.FxToolkitServices.ParamsService
                 }
             }
 
-            return fxFunctionParameters.AsEnumerable();
+            return fxFunctionParameters;
         }
 
         /// <summary>
